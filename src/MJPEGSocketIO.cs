@@ -53,7 +53,7 @@ namespace MJPEGServer
 
             ClientSocket.On(Socket.EVENT_RECONNECT_ERROR, () =>
             {
-                Console.WriteLine("SocketIO] - Reconnect error");
+                Console.WriteLine("[SocketIO] - Reconnect error");
             });
 
             ClientSocket.On(Socket.EVENT_ERROR, (data) =>
@@ -68,6 +68,7 @@ namespace MJPEGServer
 
             ClientSocket.On("mjpeg-ready", () =>
             {
+                Console.WriteLine("[SocketIO] - Ready");
             });
 
             // Expects the payload as a JSON string; a non-string payload gives a null json for the
@@ -101,7 +102,7 @@ namespace MJPEGServer
 
             ClientSocket.On("mjpeg-close", (data) =>
             {
-
+                MasterServer.Instance.StopMJpegServer(data as string);
             });
         }
 

@@ -123,6 +123,59 @@ namespace MJPEGServer.Tests
             Assert.False(server.IsRunning);
         }
 
+        [Fact]
+        public void CloseRequestStopsThatStream()
+        {
+            MJpegServer server = master.StartMJpegServer("rtsp://close", "close");
+            requester.Emit("mjpeg-close", "rtsp://close");
+            Assert.Equal("rtsp://close", requester.Next("mjpeg-close"));
+            Assert.True(Wait.Until(() => !master.Servers.Contains(server) && !Directory.Exists(server.Information.Directory)));
+        }
+
+        [Fact]
+        public void StopClosesEveryStream()
+        {
+            MJpegServer first = master.StartMJpegServer("rtsp://stop1", "stop1");
+            MJpegServer second = master.StartMJpegServer("rtsp://stop2", "stop2");
+            master.Stop();
+            Assert.Empty(master.Servers);
+            Assert.False(Directory.Exists(first.Information.Directory));
+            Assert.False(Directory.Exists(second.Information.Directory));
+            string[] closed = { requester.Next("mjpeg-close"), requester.Next("mjpeg-close") };
+            Assert.Equal(new[] { "rtsp://stop1", "rtsp://stop2" }, closed.OrderBy(url => url));
+        }
+
+        [Fact]
+        public void MJpegRunSendsTheUrlToTheHub()
+        {
+            master.IO.MJpegRun("rtsp://send");
+            Assert.Equal("rtsp://send", requester.Next("mjpeg-run"));
+        }
+
+        [Fact]
+        public void ReadyIsLogged()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            TextWriter synchronized = TextWriter.Synchronized(output);
+            Console.SetOut(synchronized);
+            try
+            {
+                hub.Type("mjpeg-ready");
+                Assert.True(Wait.Until(() =>
+                {
+                    lock (synchronized)
+                    {
+                        return output.ToString().Contains("[SocketIO] - Ready");
+                    }
+                }));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
         private static string RunRequest(string token, string url)
         {
             return JsonConvert.SerializeObject(new MJPEGRunRequestData { Token = token, Url = url, CameraName = url.Substring(7) });

@@ -106,11 +106,9 @@ namespace MJPEGServer.Tests
                 {
                     string head = ReadHead(stream);
                     Assert.Contains("Content-Type: image/jpeg", head);
-                    byte[] jpeg = new byte[int.Parse(Regex.Match(head, @"Content-Length: (\d+)").Groups[1].Value)];
-                    for (int read = 0; read < jpeg.Length; )
-                    {
-                        read += stream.Read(jpeg, read, jpeg.Length - read);
-                    }
+                    int length = int.Parse(Regex.Match(head, @"Content-Length: (\d+)").Groups[1].Value);
+                    byte[] jpeg = new BinaryReader(stream).ReadBytes(length);
+                    Assert.Equal(length, jpeg.Length);
                     using (Image image = Image.FromStream(new MemoryStream(jpeg)))
                     {
                         Assert.Equal(ImageFormat.Jpeg, image.RawFormat);

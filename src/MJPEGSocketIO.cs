@@ -113,8 +113,8 @@ namespace MJPEGServer
         }
 
         /// <summary>
-        /// Deletes the stream's image folder after telling the peer; RemoveDirectory retries until
-        /// deletion succeeds.
+        /// Deletes the stream's image folder after telling the peer; RemoveDirectory retries a few
+        /// times and then leaves what stays locked.
         /// </summary>
         public void MJpegStop(MJpegServer server)
         {

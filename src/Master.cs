@@ -2,6 +2,7 @@ namespace MJPEGServer
 {
     using MJPEGServer.MJPEG;
     using System.Collections.Generic;
+    using System.Net;
     using System.Net.NetworkInformation;
 
     public class MasterConfig
@@ -56,8 +57,8 @@ namespace MJPEGServer
                 }
             }
 
-            // Probes upward from 8556; the first port with no active TCP connection wins, e.g.
-            // 8556 and 8557 busy gives 8558.
+            // Probes upward from 8556; the first port with no active TCP connection or listener
+            // wins, e.g. 8556 and 8557 busy gives 8558.
             int offset = 0;
             while (!IsPortAvailable(8556 + offset))
             {
@@ -104,8 +105,7 @@ namespace MJPEGServer
         }
 
         /// <summary>
-        /// Looks only at active TCP connections, so a port that is listening with no connection
-        /// still counts as available.
+        /// A port counts as available when no active TCP connection or listener uses it.
         /// </summary>
         public bool IsPortAvailable(int port)
         {
@@ -116,6 +116,15 @@ namespace MJPEGServer
             foreach (TcpConnectionInformation tcpInfo in tcpConnections)
             {
                 if (tcpInfo.LocalEndPoint.Port == port)
+                {
+                    isAvailable = false;
+                    break;
+                }
+            }
+
+            foreach (IPEndPoint listener in iPGlobalProperties.GetActiveTcpListeners())
+            {
+                if (listener.Port == port)
                 {
                     isAvailable = false;
                     break;

@@ -230,12 +230,14 @@ namespace MJPEGServer.MJPEG
                 Console.WriteLine("[MJpegServer] - Filepath: " + Information.FilePath);
                 if (File.Exists(Information.FilePath))
                 {
-                    Image img = Image.FromFile(Information.FilePath);
-                    ms.SetLength(0);
+                    // Disposed right away, even when Save throws, so the file is not held open and
+                    // can be deleted.
+                    using (Image img = Image.FromFile(Information.FilePath))
+                    {
+                        ms.SetLength(0);
 
-                    img.Save(ms, ImageFormat.Jpeg);
-                    // Disposed right away so the file is not held open and can be deleted.
-                    img.Dispose();
+                        img.Save(ms, ImageFormat.Jpeg);
+                    }
 
                     // ImageIndex is shared through Information, so concurrent viewers advance the
                     // same counter and each sees only some of the frames.

@@ -2,6 +2,7 @@ namespace MJPEGServer.Utils
 {
     using System;
     using System.IO;
+    using System.Threading;
 
     public class FileUtil
     {
@@ -9,7 +10,7 @@ namespace MJPEGServer.Utils
         /// Deletes the files but keeps the folder. The forced collection first lets finalizers
         /// release file handles still held by images.
         /// </summary>
-        public static void ClearDirectory(string path)
+        public static void ClearDirectory(string path, int retries = 10)
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
@@ -30,9 +31,12 @@ namespace MJPEGServer.Utils
                 catch (Exception e)
                 {
                     Console.WriteLine("[FileUtil] - An issue just happened when deleting, retry to delete!" + Environment.NewLine + e.Message);
-                    // Retries with no limit or delay; a file that stays locked keeps this
-                    // recursing until the stack runs out.
-                    ClearDirectory(path);
+                    // Retries a few times, a short wait apart; a file that stays locked is left.
+                    if (retries > 0)
+                    {
+                        Thread.Sleep(100);
+                        ClearDirectory(path, retries - 1);
+                    }
                 }
             }
             else
@@ -42,10 +46,10 @@ namespace MJPEGServer.Utils
         }
 
         /// <summary>
-        /// Deletes the folder and everything in it, with the same forced collection and unbounded
+        /// Deletes the folder and everything in it, with the same forced collection and bounded
         /// retry as ClearDirectory.
         /// </summary>
-        public static void RemoveDirectory(string path)
+        public static void RemoveDirectory(string path, int retries = 10)
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
@@ -60,7 +64,11 @@ namespace MJPEGServer.Utils
                 catch (Exception e)
                 {
                     Console.WriteLine("[FileUtil] - An issue just happened when deleting, retry to delete!" + Environment.NewLine + e.Message);
-                    RemoveDirectory(path);
+                    if (retries > 0)
+                    {
+                        Thread.Sleep(100);
+                        RemoveDirectory(path, retries - 1);
+                    }
                 }
             }
             else

@@ -4,6 +4,7 @@ namespace MJPEGServer.Tests
     using MJPEGServer.UnitTest;
     using MJPEGServer.Utils;
     using System;
+    using System.Diagnostics;
     using System.IO;
     using System.Net.Sockets;
     using Xunit;
@@ -33,6 +34,27 @@ namespace MJPEGServer.Tests
         }
 
         [Fact]
+        public void ClearAndRemoveGiveUpOnAFileThatStaysLocked()
+        {
+            string directory = Path.Combine(BaseDirectory, "Images", "locked");
+            string file = Path.Combine(directory, "1.jpg");
+            FileUtil.CreateDirectory(directory);
+            File.WriteAllText(file, "frame");
+            Chattr("+i", file);
+            try
+            {
+                FileUtil.ClearDirectory(directory);
+                FileUtil.RemoveDirectory(directory);
+                Assert.True(File.Exists(file));
+            }
+            finally
+            {
+                Chattr("-i", file);
+                FileUtil.RemoveDirectory(directory);
+            }
+        }
+
+        [Fact]
         public void IOTestEmptiesImages2()
         {
             string directory = Path.Combine(BaseDirectory, "Images2");
@@ -49,6 +71,18 @@ namespace MJPEGServer.Tests
         public void GetLocalIPAddressGivesAnIPv4Address()
         {
             Assert.Equal(AddressFamily.InterNetwork, NetworkUtil.GetLocalIPAddress().AddressFamily);
+        }
+
+        /// <summary>
+        /// Sets or clears the immutable flag, which keeps even root from deleting the file.
+        /// </summary>
+        private static void Chattr(string flag, string file)
+        {
+            using (Process chattr = Process.Start("chattr", flag + " \"" + file + "\""))
+            {
+                chattr.WaitForExit();
+                Assert.Equal(0, chattr.ExitCode);
+            }
         }
     }
 }

@@ -110,7 +110,7 @@ namespace MJPEGServer.MJPEG
                 Server.Listen(18);
 
                 Debug.WriteLine(string.Format("Server started on port {0}.", state));
-                foreach (Socket client in Server.IncommingConnectoins())
+                foreach (Socket client in Server.IncomingConnections())
                 {
                     ThreadPool.QueueUserWorkItem(new WaitCallback(ClientThread), client);
                 }

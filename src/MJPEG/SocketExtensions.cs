@@ -8,7 +8,7 @@ namespace MJPEGServer.MJPEG
         /// <summary>
         /// Yields each accepted client until the listening socket is closed; Accept then throws.
         /// </summary>
-        public static IEnumerable<Socket> IncommingConnectoins(this Socket server)
+        public static IEnumerable<Socket> IncomingConnections(this Socket server)
         {
             while (true)
             {

@@ -187,13 +187,12 @@ namespace MJPEGServer.MJPEG
             try
             {
                 StringBuilder sb = new StringBuilder();
-                MJpegSocket jpegServer = (MJpegSocket)ar.AsyncState;
-                int bytesLength = jpegServer.ClientSocket.EndReceive(ar);
-                string content = string.Empty;
+                MJpegSocket jpegSocket = (MJpegSocket)ar.AsyncState;
+                int bytesLength = jpegSocket.ClientSocket.EndReceive(ar);
 
                 if (bytesLength > 0)
                 {
-                    sb.Append(Encoding.ASCII.GetString(jpegServer.Buffer, 0, bytesLength));
+                    sb.Append(Encoding.ASCII.GetString(jpegSocket.Buffer, 0, bytesLength));
                 }
 
                 Console.WriteLine("[MJpegServer] - Request: " + Environment.NewLine + sb.ToString());

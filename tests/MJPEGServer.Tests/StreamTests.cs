@@ -15,7 +15,8 @@ namespace MJPEGServer.Tests
     using Xunit;
 
     /// <summary>
-    /// The jobs that go through the hub, each with its own MasterServer made as Program makes it.
+    /// What the program does through the hub, each test with its own MasterServer made as
+    /// Program makes it.
     /// </summary>
     [Collection("Hub")]
     public class StreamTests : IDisposable
